@@ -121,7 +121,7 @@ namespace N90.Client.Services
 
                 Console.WriteLine("HardwareDataManager: connected to Service pipe");
                 // Asks for the OpenRgb status right after connecting; the reply arrives later as
-                // an OpenRgbStatus message handled in OnMessageReceived.
+                // an OpenRgbStatusReport message handled in OnMessageReceived.
                 await RequestOpenRgbStatusAsync();
 
                 // Publishes whatever data.json holds now so the UI has readings before the service
@@ -161,15 +161,15 @@ namespace N90.Client.Services
                 return;
             }
 
-            if (message.Type == MessageType.Status)
+            if (message.Type == MessageType.DataUpdated)
             {
-                // A Status message carries no readings here; it only triggers a fresh read of
+                // A DataUpdated message carries no readings here; it only triggers a fresh read of
                 // data.json on the thread pool.
                 _ = Task.Run(ReadDataSnapshotFromJson);
                 return;
             }
 
-            if (message.Type == MessageType.OpenRgbStatus)
+            if (message.Type == MessageType.OpenRgbStatusReport)
             {
                 try
                 {
@@ -227,7 +227,7 @@ namespace N90.Client.Services
 
             await _pipeClient.SendMessageAsync(new IpcMessage
             {
-                Type = MessageType.RequestOpenRgbStatus,
+                Type = MessageType.OpenRgbStatusQuery,
                 Data = string.Empty
             });
         }
@@ -242,7 +242,7 @@ namespace N90.Client.Services
 
             await _pipeClient.SendMessageAsync(new IpcMessage
             {
-                Type = MessageType.EmbeddedOpenRgbDisabledChanged,
+                Type = MessageType.DisableEmbeddedOpenRgbChanged,
                 Data = disabled.ToString()
             });
         }
@@ -380,7 +380,7 @@ namespace N90.Client.Services
             {
                 var message = new IpcMessage
                 {
-                    Type = MessageType.CustomStringUpdate,
+                    Type = MessageType.CustomStringChanged,
                     Data = customString
                 };
                 await _pipeClient.SendMessageAsync(message);
@@ -396,7 +396,7 @@ namespace N90.Client.Services
             {
                 var message = new IpcMessage
                 {
-                    Type = MessageType.BrightnessUpdate,
+                    Type = MessageType.BrightnessChanged,
                     Data = brightness.ToString()
                 };
                 await _pipeClient.SendMessageAsync(message);
@@ -620,7 +620,7 @@ namespace N90.Client.Services
 
             var message = new IpcMessage
             {
-                Type = MessageType.ServiceShutdownRequest,
+                Type = MessageType.ShutdownServiceRequested,
                 Data = string.Empty
             };
 
