@@ -106,6 +106,13 @@ public class HardwareReader
         // Read from configured sensors
         ReadConfiguredSensors(data, useFahrenheit);
 
+        // With no interface chosen the adapters' speeds are summed, from zero on each read.
+        if (string.IsNullOrEmpty(_appSettings.SelectedNetworkInterface))
+        {
+            data.UploadSpeed.value = 0;
+            data.DownloadSpeed.value = 0;
+        }
+
         // Order matters here: the CPU fan is written by ProcessCPU and then again by any SuperIO
         // item or motherboard child later in the list, so the value from the last matching
         // hardware is what the record keeps.
@@ -571,8 +578,8 @@ public class HardwareReader
     /// <summary>
     /// The raw reading is divided by 1024, so 2048 becomes 2.0. Named sensors are classified first,
     /// with upload keywords checked before download keywords and all checks case-sensitive. With no
-    /// interface selected, the value is added to what the field already holds, so the sum starts
-    /// from the record's value when the read begins; with a selection it replaces the field.
+    /// interface selected, the value is added to the field, which ReadHardwareData sets to zero
+    /// before the adapters are read; with a selection it replaces the field.
     /// </summary>
     private void ProcessNetworkThroughputSensor(ISensor sensor, HardwareData data)
     {
@@ -1137,6 +1144,20 @@ public class HardwareReader
 
     private void ReadConfiguredSensors(HardwareData data, bool useFahrenheit)
     {
+        var sensorSettings = _appSettings.GetSensorSettings();
+
+        if (sensorSettings.TryGetValue("selectedCpuTempSensor", out var cpuTempSensor) &&
+            ReadSensorValue(cpuTempSensor) is float cpuTemperature)
+            data.CPUTemperature.value = useFahrenheit ? ConvertToFahrenheit(cpuTemperature) : cpuTemperature;
+
+        if (sensorSettings.TryGetValue("selectedCpuUsageSensor", out var cpuUsageSensor) &&
+            ReadSensorValue(cpuUsageSensor) is float cpuUsage)
+            data.CPUUsage.value = cpuUsage;
+
+        if (sensorSettings.TryGetValue("selectedGpuSensor", out var gpuSensor))
+            ReadGpuSensorData(gpuSensor, data, useFahrenheit);
+
+        ReadFanSensors(sensorSettings, data);
     }
 
     /// <summary>

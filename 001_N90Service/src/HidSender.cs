@@ -658,6 +658,7 @@ namespace N90.Service
                 }
 
                 Logger.LogInfo("HID device reopened successfully after write failure. Retry is deferred to the next cycle.");
+                DeviceReopened?.Invoke();
                 // A successful reopen still returns false, because this packet was never
                 // delivered.
                 return false;
@@ -667,10 +668,9 @@ namespace N90.Service
             {
                 Logger.LogInfo("Failed to write data: " + hex);
                 ex.LogExceptionWithCaller("Failed to write data");
-                // The exception path reopens the same way, but ignores the reopen result and
-                // always returns false.
+                // The exception path reopens the same way and always returns false.
                 CloseDevice();
-                OpenDevice();
+                if (OpenDevice()) DeviceReopened?.Invoke();
                 return false;
             }
         }
