@@ -59,7 +59,6 @@ namespace N90.Shared.Services
             try
             {
                 SetStatus(false, "OpenRgbDetecting");
-                CloseConnection();
                 IsExternalMode = false;
                 IsPendingExternalRetry = false;
 
@@ -103,7 +102,6 @@ namespace N90.Shared.Services
             try
             {
                 if (IsConnected) return true;
-                CloseConnection();
                 if (!await ConnectAsync(ExternalPort)) return false;
                 StopEmbedded();
                 IsExternalMode = true;
@@ -180,7 +178,9 @@ namespace N90.Shared.Services
 
         public void Dispose()
         {
+            _ioLock.Wait();
             CloseConnection();
+            _ioLock.Release();
             StopEmbedded();
         }
 
@@ -196,10 +196,13 @@ namespace N90.Shared.Services
         }
 
         /// <summary>
-        /// Connects, names this client and reads each controller's LED count.
+        /// Replaces the connection: connects, names this client and reads each controller's LED
+        /// count.
         /// </summary>
         private async Task<bool> ConnectAsync(int port)
         {
+            await _ioLock.WaitAsync();
+            CloseConnection();
             var client = new TcpClient();
             try
             {
@@ -224,6 +227,10 @@ namespace N90.Shared.Services
                 CloseConnection();
                 client.Dispose();
                 return false;
+            }
+            finally
+            {
+                _ioLock.Release();
             }
         }
 
