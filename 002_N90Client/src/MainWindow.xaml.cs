@@ -11,17 +11,16 @@ namespace N90.Client
 {
     public partial class MainWindow : Window
     {
-        private readonly Dictionary<NavigationButton, Func<Page>> _pageFactories;
-        private readonly Dictionary<NavigationButton, Page> _pages = new();
+        private readonly Dictionary<NavigationButton, Lazy<Page>> _pages;
 
         public MainWindow()
         {
             InitializeComponent();
-            _pageFactories = new()
+            _pages = new()
             {
-                [N90Button] = () => new N90Page(),
-                [SystemInformationButton] = () => new SystemInformationPage(),
-                [SettingsButton] = () => new SettingsPage()
+                [N90Button] = new Lazy<Page>(() => new N90Page()),
+                [SystemInformationButton] = new Lazy<Page>(() => new SystemInformationPage()),
+                [SettingsButton] = new Lazy<Page>(() => new SettingsPage())
             };
             Show(N90Button);
         }
@@ -33,16 +32,11 @@ namespace N90.Client
 
         private void Show(NavigationButton button)
         {
-            foreach (var navigationButton in _pageFactories.Keys)
+            foreach (var navigationButton in _pages.Keys)
             {
                 navigationButton.IsSelected = navigationButton == button;
             }
-            if (!_pages.TryGetValue(button, out var page))
-            {
-                page = _pageFactories[button]();
-                _pages[button] = page;
-            }
-            MainFrame.Navigate(page);
+            MainFrame.Navigate(_pages[button].Value);
         }
     }
 }

@@ -260,14 +260,8 @@ namespace N90.Shared.Services
                 _embeddedProcess = Process.Start(new ProcessStartInfo(path, $"--server --server-port {EmbeddedPort}")
                 {
                     UseShellExecute = false,
-                    CreateNoWindow = true,
-                    RedirectStandardOutput = true,
-                    RedirectStandardError = true
+                    CreateNoWindow = true
                 });
-                _embeddedProcess!.OutputDataReceived += (_, _) => { };
-                _embeddedProcess.ErrorDataReceived += (_, _) => { };
-                _embeddedProcess.BeginOutputReadLine();
-                _embeddedProcess.BeginErrorReadLine();
                 Logger.LogInfo("[OpenRGB] Started bundled OpenRGB: " + path);
                 return true;
             }
