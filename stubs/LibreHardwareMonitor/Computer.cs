@@ -4,6 +4,8 @@
  * CPU model, load, package temperature and RAPL power from /proc and /sys; memory from
  * /proc/meminfo; one network hardware per interface from /proc/net/dev; one storage hardware per
  * mounted drive; fans from hwmon. What the machine lacks (a GPU, fans, a temperature) is absent.
+ * Rates (load, power, network speeds) are measured over at least half a second: an update sooner
+ * than that after the sample they were taken from leaves the readings and their baseline as they are.
  */
 namespace LibreHardwareMonitor.Hardware
 {
@@ -79,6 +81,10 @@ namespace LibreHardwareMonitor.Hardware
 
         private static long? ReadLong(string path) => long.TryParse(ReadText(path), out var value) ? value : null;
 
+        private static readonly TimeSpan MinimumSpan = TimeSpan.FromMilliseconds(500);
+
+        private static bool TooSoon(DateTime? lastSample, DateTime now) => lastSample is DateTime time && now - time < MinimumSpan;
+
         public static IHardware Cpu()
         {
             var model = File.ReadLines("/proc/cpuinfo").FirstOrDefault(l => l.StartsWith("model name"))?.Split(':', 2)[1].Trim() ?? "CPU";
@@ -86,30 +92,35 @@ namespace LibreHardwareMonitor.Hardware
             string? temperaturePath = FindCpuTemperature();
             const string energyPath = "/sys/class/powercap/intel-rapl:0/energy_uj";
             (long Energy, DateTime Time)? lastEnergy = null;
+            DateTime? lastLoadTime = null;
 
             return new Hardware(model, HardwareType.Cpu, cpu =>
             {
-                // Load from the jiffies in /proc/stat since the previous update (since boot the first time).
-                foreach (var line in File.ReadLines("/proc/stat").Where(l => l.StartsWith("cpu")))
+                // Load from the jiffies in /proc/stat since the previous sample (since boot the first time).
+                var now = DateTime.UtcNow;
+                if (!TooSoon(lastLoadTime, now))
                 {
-                    var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                    var fields = parts.Skip(1).Select(long.Parse).ToArray();
-                    long total = fields.Sum();
-                    long idle = fields[3] + (fields.Length > 4 ? fields[4] : 0);
-                    var last = lastTimes.GetValueOrDefault(parts[0]);
-                    lastTimes[parts[0]] = (total - idle, total);
-                    long totalDelta = total - last.Total;
-                    float? load = totalDelta > 0 ? 100f * (total - idle - last.Busy) / totalDelta : null;
-                    string name = parts[0] == "cpu" ? "CPU Total" : $"CPU Core #{int.Parse(parts[0][3..]) + 1}";
-                    cpu.Set(SensorType.Load, name, load);
+                    lastLoadTime = now;
+                    foreach (var line in File.ReadLines("/proc/stat").Where(l => l.StartsWith("cpu")))
+                    {
+                        var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                        var fields = parts.Skip(1).Select(long.Parse).ToArray();
+                        long total = fields.Sum();
+                        long idle = fields[3] + (fields.Length > 4 ? fields[4] : 0);
+                        var last = lastTimes.GetValueOrDefault(parts[0]);
+                        lastTimes[parts[0]] = (total - idle, total);
+                        long totalDelta = total - last.Total;
+                        float? load = totalDelta > 0 ? 100f * (total - idle - last.Busy) / totalDelta : null;
+                        string name = parts[0] == "cpu" ? "CPU Total" : $"CPU Core #{int.Parse(parts[0][3..]) + 1}";
+                        cpu.Set(SensorType.Load, name, load);
+                    }
                 }
                 if (temperaturePath != null && ReadLong(temperaturePath) is long milliDegrees)
                 {
                     cpu.Set(SensorType.Temperature, "CPU Package", milliDegrees / 1000f);
                 }
-                if (ReadLong(energyPath) is long energy)
+                if (ReadLong(energyPath) is long energy && !TooSoon(lastEnergy?.Time, now))
                 {
-                    var now = DateTime.UtcNow;
                     if (lastEnergy is var (lastMicroJoules, lastTime) && energy >= lastMicroJoules && now > lastTime)
                     {
                         cpu.Set(SensorType.Power, "CPU Package", (float)((energy - lastMicroJoules) / 1e6 / (now - lastTime).TotalSeconds));
@@ -217,8 +228,8 @@ namespace LibreHardwareMonitor.Hardware
                 (long Rx, long Tx, DateTime Time)? last = null;
                 adapters.Add(new Hardware(name, HardwareType.Network, adapter =>
                 {
-                    if (!ReadNetDev().TryGetValue(name, out var bytes)) return;
                     var now = DateTime.UtcNow;
+                    if (TooSoon(last?.Time, now) || !ReadNetDev().TryGetValue(name, out var bytes)) return;
                     if (last is var (rx, tx, time) && now > time)
                     {
                         double seconds = (now - time).TotalSeconds;
