@@ -1240,6 +1240,7 @@ namespace N90.Client.Views.Pages
                 CaseFan1ComboBox.ClearItems();
                 CaseFan2ComboBox.ClearItems();
                 HddComboBox.ClearItems();
+                NetworkInterfaceComboBox.ClearItems();
 
                 // 用于存储找到的主板风扇传感器
                 var motherboardFans = new List<string>();
