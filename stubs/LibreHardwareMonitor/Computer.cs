@@ -121,7 +121,7 @@ namespace LibreHardwareMonitor.Hardware
                 }
                 if (ReadLong(energyPath) is long energy && !TooSoon(lastEnergy?.Time, now))
                 {
-                    if (lastEnergy is var (lastMicroJoules, lastTime) && energy >= lastMicroJoules && now > lastTime)
+                    if (lastEnergy is var (lastMicroJoules, lastTime) && energy >= lastMicroJoules)
                     {
                         cpu.Set(SensorType.Power, "CPU Package", (float)((energy - lastMicroJoules) / 1e6 / (now - lastTime).TotalSeconds));
                     }
@@ -230,7 +230,7 @@ namespace LibreHardwareMonitor.Hardware
                 {
                     var now = DateTime.UtcNow;
                     if (TooSoon(last?.Time, now) || !ReadNetDev().TryGetValue(name, out var bytes)) return;
-                    if (last is var (rx, tx, time) && now > time)
+                    if (last is var (rx, tx, time))
                     {
                         double seconds = (now - time).TotalSeconds;
                         adapter.Set(SensorType.Throughput, "Upload Speed", (float)(Math.Max(0, bytes.Tx - tx) / seconds));
