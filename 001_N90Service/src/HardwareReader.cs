@@ -9,6 +9,8 @@
  * Close releases the Computer.
  */
 using System.Diagnostics;
+using System.Reflection;
+using System.Text.Json.Serialization;
 using LibreHardwareMonitor.Hardware;
 using N90.Service.Models;
 using N90.Service.Utils;
@@ -394,8 +396,9 @@ public class HardwareReader
 
                     break;
                 
-                // Power sensors are filtered with the CPU voltage selection; with no selection,
-                // any Power sensor whose name contains Package is written to CPUPower.
+                // Power sensors go through the CPU voltage check, which applies a selection only
+                // to sensors of its own type; otherwise any Power sensor whose name contains
+                // Package is written to CPUPower.
                 case SensorType.Power:
                     if (ShouldUseCpuVoltageSensor(sensor, cpuVoltageSensor))
                     {
@@ -404,14 +407,15 @@ public class HardwareReader
 
                     break;
                 
-                // Unlike the SuperIO and motherboard loops, the counter here advances only after a
-                // fan has been chosen, so it counts chosen fans rather than fan positions.
+                // As in the SuperIO and motherboard loops, the counter advances for every fan, so
+                // with no selection the fan at position 1 is the one chosen.
                 case SensorType.Fan:
                     if (ShouldUseCpuFanSensor(sensor, cpuFanSensor, fanCount))
                     {
                         data.CPUFanSpeed.value = sensor.Value.GetValueOrDefault();
-                        fanCount++;
                     }
+
+                    fanCount++;
 
                     break;
             }
@@ -453,12 +457,13 @@ public class HardwareReader
     }
 
     /// <summary>
-    /// Called for Power sensors by ProcessCPU; the default keeps any sensor whose name contains
-    /// Package, compared case-sensitively.
+    /// Called for Power sensors by ProcessCPU. A selection counts only when its key names a
+    /// sensor of this sensor's type, so a chosen voltage sensor does not filter power sensors; the
+    /// default keeps any sensor whose name contains Package, compared case-sensitively.
     /// </summary>
     private bool ShouldUseCpuVoltageSensor(ISensor sensor, string selectedSensor)
     {
-        if (!string.IsNullOrEmpty(selectedSensor))
+        if (!string.IsNullOrEmpty(selectedSensor) && selectedSensor.Contains($"_{sensor.SensorType}_"))
         {
             var sensorName = ExtractSensorNameFromKey(selectedSensor);
             return sensor.Name.Contains(sensorName, StringComparison.OrdinalIgnoreCase);
@@ -1395,10 +1400,11 @@ public class HardwareReader
     }
 
     /// <summary>
-    /// Each stored setting maps a setting name to a sensor key; a key still in the catalog is kept,
-    /// and a missing one is replaced by a fallback found from the catalog, or left out when no
-    /// fallback exists. Fallbacks are merged after the loop, and any exception ends the check
-    /// silently.
+    /// Each stored setting maps a setting name to a sensor key, or for the GPU, network and disk
+    /// settings to a hardware name; one still in the catalog or the hardware list is kept, and a
+    /// missing one is replaced by a fallback, or left as loaded when no fallback exists. Fallbacks
+    /// are merged after the loop and written back into the settings, and any exception ends the
+    /// check silently.
     /// </summary>
     private void ValidateAndUpdateSensorConfiguration()
     {
@@ -1414,7 +1420,7 @@ public class HardwareReader
                 var sensorType = setting.Key;
                 var sensorKey = setting.Value;
 
-                if (_availableSensors.ContainsKey(sensorKey))
+                if (_availableSensors.ContainsKey(sensorKey) || computer.Hardware.Any(h => h.Name == sensorKey))
                 {
                     updatedSettings[sensorType] = sensorKey;
                 }
@@ -1430,6 +1436,11 @@ public class HardwareReader
             }
 
             foreach (var update in fallbackSettings) updatedSettings[update.Key] = update.Value;
+
+            foreach (var property in typeof(ServiceAppSettings).GetProperties())
+                if (property.GetCustomAttribute<JsonPropertyNameAttribute>() is { } json &&
+                    updatedSettings.TryGetValue(json.Name, out var value))
+                    property.SetValue(_appSettings, value);
         }
         catch (Exception)
         {
@@ -1447,10 +1458,10 @@ public class HardwareReader
         {
             switch (sensorType)
             {
+                // These two settings hold hardware names, so the fallback is a hardware name too.
                 case "selectedNetworkInterface":
-                    return FindFirstSensorByType("Network");
+                    return FindFirstSensorByHardwareType("Network");
 
-                // Matched against the start of the key, which is the hardware name.
                 case "selectedGpuSensor":
                     return FindFirstSensorByHardwareType("Gpu");
 
@@ -1495,8 +1506,9 @@ public class HardwareReader
 
     private string? FindFirstSensorByHardwareType(string hardwareType)
     {
-        // Compares the start of each key, which is the hardware name, ignoring case.
-        return _availableSensors.FirstOrDefault(kvp => kvp.Key.StartsWith(hardwareType, StringComparison.OrdinalIgnoreCase)).Key;
+        // Compares the start of each hardware's type, such as GpuNvidia, ignoring case, and gives
+        // that hardware's name.
+        return computer.Hardware.FirstOrDefault(h => h.HardwareType.ToString().StartsWith(hardwareType, StringComparison.OrdinalIgnoreCase))?.Name;
     }
 
     /// <summary>

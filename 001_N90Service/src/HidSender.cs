@@ -106,7 +106,7 @@ namespace N90.Service
         /// <summary>
         /// 发送数据
         /// </summary>
-        public async void SendData(HardwareData data, byte temperatureCelsiusCode)
+        public void SendData(HardwareData data, byte temperatureCelsiusCode)
         {
 
 
@@ -219,7 +219,9 @@ namespace N90.Service
                 dataPacket[1] = 0x00;
                 dataPacket[2] = data.CPUPower.type;
                 dataPacket[3] = 0x02;
-                BitConverter.GetBytes((short)(data.CPUPower.value.Value * 100)).CopyTo(dataPacket, 4);
+                // Power is held at the largest value the two bytes carry, 327.67 W, so a higher
+                // draw is not wrapped into a negative number.
+                BitConverter.GetBytes((short)Math.Clamp(data.CPUPower.value.Value * 100, short.MinValue, short.MaxValue)).CopyTo(dataPacket, 4);
                 Logger.LogInfo($"CPU功率: {data.CPUPower.value}");
                 SendByteData(dataPacket);
             }
@@ -316,7 +318,7 @@ namespace N90.Service
                 dataPacket[1] = 0x00;
                 dataPacket[2] = data.GPUPower.type;
                 dataPacket[3] = 0x02;
-                BitConverter.GetBytes((short)(data.GPUPower.value.Value * 100)).CopyTo(dataPacket, 4);
+                BitConverter.GetBytes((short)Math.Clamp(data.GPUPower.value.Value * 100, short.MinValue, short.MaxValue)).CopyTo(dataPacket, 4);
                 Logger.LogInfo($"GPU功率: {data.GPUPower.value}");
                 SendByteData(dataPacket);
             }

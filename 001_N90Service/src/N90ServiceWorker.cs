@@ -94,11 +94,12 @@ namespace N90.Service
         /// <summary>
         /// These three flags are set by OnHidDeviceReopened; the lighting one is also set by the
         /// embedded OpenRGB toggle. Each replay method reads its flag at the start and clears it
-        /// afterwards, so the forced resend happens once.
+        /// there, so the forced resend happens once, and a reopen during the replay forces the next.
         /// </summary>
         private bool _forceLightingReplayPending;
         private bool _forceDisplaySelectionReplayPending;
         private bool _forceCustomStringReplayPending;
+        private readonly SemaphoreSlim _lightingReplayLock = new SemaphoreSlim(1, 1);
         /// <summary>
         /// These are the two optional shutdown routes. HandleShutdownServiceRequest prefers the
         /// host lifetime and uses the callback only when the lifetime is null.
@@ -296,10 +297,11 @@ namespace N90.Service
 
                     // Update date/time
                     var now = DateTime.Now;
-                    // The ':' in the time format is the culture's time separator, while the '-' in
-                    // the date format is a literal character.
+                    // The time takes the invariant culture's ':' separator, which SendData
+                    // expects, whatever the machine's own is; the '-' in the date format is a
+                    // literal character.
                     hardwareData.Date.value = now.ToString("yyyy-MM-dd");
-                    hardwareData.Time.value = now.ToString("HH:mm:ss");
+                    hardwareData.Time.value = now.ToString("HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                     // GetWeekdayString reapplies and reloads the language setting on every call,
                     // so a language change shows up within one cycle.
                     hardwareData.Weekday.value = GetWeekdayString(now.DayOfWeek);
@@ -565,23 +567,70 @@ namespace N90.Service
         /// <summary>重放灯光状态到 HID（灯光开关 + 亮度 + 模式 + 颜色/特效），每周期调用确保设备始终与配置一致。</summary>
         private async Task ReplayLightingStateAsync()
         {
-            // The force flag is captured once so every packet in this replay uses the same value.
-            // It is cleared only at the end, so if an exception escapes part way through, the next
-            // cycle forces again.
-            var forceReplay = _forceLightingReplayPending;
-            SendLightSwitchIfChanged(_lightingSettings.LightEnabled, forceReplay);
-            // Brightness is clamped to 0–100 before the byte cast, so the cast can never wrap.
-            SendLightBrightnessIfChanged((byte)Math.Clamp(_lightingSettings.LightBrightness, 0, 100), forceReplay);
-            if (_lightingSettings.LightMode == SyncMode)
+            // One replay at a time: the loop, the status query and the embedded toggle all replay,
+            // and they share the last-sent fields and the force flag.
+            await _lightingReplayLock.WaitAsync();
+            try
             {
-                // The fallback sends async mode with the cached colour and effect. LightMode
-                // itself stays at sync, so the sync path returns as soon as IsConnected turns
-                // true.
-                if (!_openRgbService.IsConnected)
+                // The force flag is captured once so every packet in this replay uses the same
+                // value, and cleared at once, so a device reopened during this replay forces the
+                // next one.
+                var forceReplay = _forceLightingReplayPending;
+                _forceLightingReplayPending = false;
+                SendLightSwitchIfChanged(_lightingSettings.LightEnabled, forceReplay);
+                // Brightness is clamped to 0–100 before the byte cast, so the cast can never wrap.
+                SendLightBrightnessIfChanged((byte)Math.Clamp(_lightingSettings.LightBrightness, 0, 100), forceReplay);
+                if (_lightingSettings.LightMode == SyncMode)
                 {
-                    // OpenRGB 不可用：动态降级为异步灯效，但保留同步模式标记（软件重连后恢复）
+                    // The fallback sends async mode with the cached colour and effect. LightMode
+                    // itself stays at sync, so the sync path returns as soon as IsConnected turns
+                    // true.
+                    if (!_openRgbService.IsConnected)
+                    {
+                        // OpenRGB 不可用：动态降级为异步灯效，但保留同步模式标记（软件重连后恢复）
+                        _currentLightMode = AsyncMode;
+                        Logger.LogInfo("[Lighting] Desired sync mode restored from setting.json, but OpenRGB is unavailable. Replaying async fallback.");
+                        SendLightModeIfChanged(AsyncMode, forceReplay);
+                        SendLightColorIfChanged(_lightingSettings.LightColorR,
+                                                _lightingSettings.LightColorG,
+                                                _lightingSettings.LightColorB,
+                                                forceReplay);
+                        SendLightEffectIfChanged((byte)NormalizeLightEffectIndex(_lightingSettings.LightEffectIndex), forceReplay);
+                    }
+                    else
+                    {
+                        _currentLightMode = SyncMode;
+                        SendLightModeIfChanged(SyncMode, forceReplay);
+                        if (_openRgbService.IsExternalMode)
+                        {
+                            // 外部 SDK 模式：重放外部同步颜色
+                            var ext = await _openRgbService.GetSyncColorAsync();
+                            SendLightColorIfChanged(ext.R, ext.G, ext.B, forceReplay);
+                            // Forgetting the last sent effect makes a later switch to async resend the
+                            // effect even if its index has not changed, because sync mode does not
+                            // send effects.
+                            _lastSentLightEffect = null;
+                        }
+                        else
+                        {
+                            // 内嵌 SDK 模式：重放同步颜色
+                            SendLightColorIfChanged(_lightingSettings.LightColorR,
+                                                    _lightingSettings.LightColorG,
+                                                    _lightingSettings.LightColorB,
+                                                    forceReplay);
+                            _lastSentLightEffect = null;
+                            // In embedded mode the cached colour is also pushed to OpenRGB on every
+                            // cycle, not only when it changes.
+                            await _openRgbService.SetColorAsync(
+                                _lightingSettings.LightColorR,
+                                _lightingSettings.LightColorG,
+                                _lightingSettings.LightColorB);
+                        }
+                    }
+                }
+                else // AsyncMode
+                {
                     _currentLightMode = AsyncMode;
-                    Logger.LogInfo("[Lighting] Desired sync mode restored from setting.json, but OpenRGB is unavailable. Replaying async fallback.");
                     SendLightModeIfChanged(AsyncMode, forceReplay);
                     SendLightColorIfChanged(_lightingSettings.LightColorR,
                                             _lightingSettings.LightColorG,
@@ -589,56 +638,18 @@ namespace N90.Service
                                             forceReplay);
                     SendLightEffectIfChanged((byte)NormalizeLightEffectIndex(_lightingSettings.LightEffectIndex), forceReplay);
                 }
-                else
+
+                // While OpenRGB is connected the client gets a status report every cycle, which
+                // carries the current sync colour.
+                if (_openRgbService.IsConnected)
                 {
-                    _currentLightMode = SyncMode;
-                    SendLightModeIfChanged(SyncMode, forceReplay);
-                    if (_openRgbService.IsExternalMode)
-                    {
-                        // 外部 SDK 模式：重放外部同步颜色
-                        var ext = await _openRgbService.GetSyncColorAsync();
-                        SendLightColorIfChanged(ext.R, ext.G, ext.B, forceReplay);
-                        // Forgetting the last sent effect makes a later switch to async resend the
-                        // effect even if its index has not changed, because sync mode does not
-                        // send effects.
-                        _lastSentLightEffect = null;
-                    }
-                    else
-                    {
-                        // 内嵌 SDK 模式：重放同步颜色
-                        SendLightColorIfChanged(_lightingSettings.LightColorR,
-                                                _lightingSettings.LightColorG,
-                                                _lightingSettings.LightColorB,
-                                                forceReplay);
-                        _lastSentLightEffect = null;
-                        // In embedded mode the cached colour is also pushed to OpenRGB on every
-                        // cycle, not only when it changes.
-                        await _openRgbService.SetColorAsync(
-                            _lightingSettings.LightColorR,
-                            _lightingSettings.LightColorG,
-                            _lightingSettings.LightColorB);
-                    }
+                    await ReportOpenRgbStatus();
                 }
             }
-            else // AsyncMode
+            finally
             {
-                _currentLightMode = AsyncMode;
-                SendLightModeIfChanged(AsyncMode, forceReplay);
-                SendLightColorIfChanged(_lightingSettings.LightColorR,
-                                        _lightingSettings.LightColorG,
-                                        _lightingSettings.LightColorB,
-                                        forceReplay);
-                SendLightEffectIfChanged((byte)NormalizeLightEffectIndex(_lightingSettings.LightEffectIndex), forceReplay);
+                _lightingReplayLock.Release();
             }
-
-            // While OpenRGB is connected the client gets a status report every cycle, which
-            // carries the current sync colour.
-            if (_openRgbService.IsConnected)
-            {
-                await ReportOpenRgbStatus();
-            }
-
-            _forceLightingReplayPending = false;
         }
 
         /// <summary>
@@ -649,6 +660,7 @@ namespace N90.Service
         private void ReplayDisplaySelectionState()
         {
             var forceReplay = _forceDisplaySelectionReplayPending;
+            _forceDisplaySelectionReplayPending = false;
             var selectionValue = _displaySelectionValue;
 
             if (selectionValue != LightEffectOffValue && !IsDisplaySelectionAvailable(selectionValue))
@@ -659,7 +671,6 @@ namespace N90.Service
             }
 
             SendDisplaySelectionIfChanged(selectionValue, forceReplay);
-            _forceDisplaySelectionReplayPending = false;
         }
 
         /// <summary>
@@ -669,8 +680,8 @@ namespace N90.Service
         private void ReplayCustomStringState()
         {
             var forceReplay = _forceCustomStringReplayPending;
-            SendCustomStringIfChanged(_desiredCustomString, forceReplay);
             _forceCustomStringReplayPending = false;
+            SendCustomStringIfChanged(_desiredCustomString, forceReplay);
         }
 
         /// <summary>

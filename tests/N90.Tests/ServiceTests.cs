@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
+using N90.Service;
 using N90.Shared;
 using N90.Shared.Communication;
 using N90.Shared.Services;
@@ -15,6 +16,8 @@ namespace N90.Tests
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "N90.Service.dll"));
             foreach (var arg in args) start.ArgumentList.Add(arg);
             start.Environment["N90_HID_DEVICE"] = device.Path;
+            // A machine whose own time separator is not ':' (Finnish uses '.').
+            start.Environment["LC_ALL"] = "fi_FI.UTF-8";
             return Process.Start(start)!;
         }
 
@@ -41,6 +44,22 @@ namespace N90.Tests
             Process.Start("kill", $"-INT {process.Id}")!.WaitForExit();
             Assert.True(process.WaitForExit(15000));
             Assert.Contains("Service Worker stopping", await output);
+        }
+
+        [Fact]
+        public void ReadingsKeepHighPowerAtTheCeilingAndAnUnreadableTimeFailsTheCaller()
+        {
+            var device = new DeviceFile();
+            var sender = new HidSender(0x5131, 0x2007);
+            var data = new HardwareData();
+            data.GPUPower.show = true;
+            data.GPUPower.value = 400;
+            sender.SendData(data, 0);
+            Assert.Equal("00-00-22-02-FF-7F", device.Lines().Single());
+
+            data.Time.show = true;
+            data.Time.value = "13.05.09";
+            Assert.Throws<FormatException>(() => sender.SendData(data, 0));
         }
 
         [Fact]

@@ -469,9 +469,9 @@ namespace N90.Client.Services
                             fanCount++;
                         }
                         break;
-                    // The power sensor is chosen through the CPU voltage-sensor setting,
-                    // SelectedCpuVoltageSensor. With nothing set, a power sensor whose name
-                    // contains Package is used.
+                    // The power sensor goes through the CPU voltage-sensor check, which applies
+                    // SelectedCpuVoltageSensor only to sensors of its own type; otherwise a power
+                    // sensor whose name contains Package is used.
                     case SensorType.Power:
                         // 如果用户配置了特定的CPU功耗传感器，只使用该传感器
                         if (ShouldUseCpuVoltageSensor(sensor, selectedVoltageSensor))
@@ -809,11 +809,12 @@ namespace N90.Client.Services
         private bool ShouldUseCpuVoltageSensor(ISensor sensor, string selectedSensor)
         {
             // 如果配置了特定传感器，只使用该传感器
-            if (!string.IsNullOrEmpty(selectedSensor))
+            if (!string.IsNullOrEmpty(selectedSensor) && selectedSensor.Contains($"_{sensor.SensorType}_"))
             {
                 string selectedSensorName = ExtractSensorNameFromKey(selectedSensor);
                 // Uses the same matching as the temperature check; ProcessCPUHardware applies it
-                // to power sensors.
+                // to power sensors, so a selection counts only when its key names a sensor of
+                // that type, and a chosen voltage sensor leaves the Package default in force.
                 return sensor.Name.Contains(selectedSensorName, StringComparison.OrdinalIgnoreCase);
             }
             
