@@ -80,9 +80,10 @@ namespace N90.Client.Services
 
         /// <summary>
         /// Show/hide choice per data type name; filled with every known name at construction and
-        /// extended by GetUserShowPreference for any other name asked about.
+        /// extended by GetUserShowPreference for any other name asked about. A concurrent
+        /// dictionary, because the UI, polling and pipe threads all read and write it.
         /// </summary>
-        private readonly Dictionary<string, bool> _userShowPreferences = new();
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, bool> _userShowPreferences = new();
 
         /// <summary>
         /// Preferences are loaded before the connection starts so the first published data already

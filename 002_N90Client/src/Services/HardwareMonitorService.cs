@@ -226,13 +226,15 @@ namespace N90.Client.Services
         /// <summary>
         /// Refreshes every hardware and sub-hardware first so the values read are current, then
         /// walks the whole map. Keys not found and sensors without a value are simply absent from
-        /// the result, and a null or empty list returns an empty map without touching the hardware.
+        /// the result, and a null or empty list returns an empty map without touching the hardware,
+        /// as does a call between ResetSensorDiscovery and the next scan.
         /// </summary>
         public Dictionary<string, float> GetSelectedValues(List<string> selectedKeys)
         {
             var result = new Dictionary<string, float>();
+            var discoveredSensors = sensorData;
             
-            if (selectedKeys == null || selectedKeys.Count == 0)
+            if (selectedKeys == null || selectedKeys.Count == 0 || discoveredSensors == null)
                 return result;
 
             foreach (var hardware in computer!.Hardware)
@@ -244,7 +246,7 @@ namespace N90.Client.Services
                 }
             }
 
-            foreach (var hwType in sensorData!)
+            foreach (var hwType in discoveredSensors)
             {
                 foreach (var hardware in hwType.Value)
                 {

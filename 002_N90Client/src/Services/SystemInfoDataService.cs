@@ -202,9 +202,11 @@ namespace N90.Client.Services
         {
             // Runs on a pool thread (from the timer or from RefreshDataAsync), so DataUpdated
             // handlers are not on the WPF UI thread and must marshal any UI work themselves.
+            var snapshotTaken = false;
             try
             {
                 var newData = GetRealHardwareData();
+                snapshotTaken = true;
                 if (newData != null)
                 {
                     // On success the new object becomes the current data and is passed on as is,
@@ -222,9 +224,10 @@ namespace N90.Client.Services
             }
             catch (Exception)
             {
-                // Also reached when a DataUpdated subscriber throws during the invocation above.
-                // Defaults then replace the good snapshot, and subscribers are invoked a second
-                // time.
+                // Also reached when a DataUpdated subscriber throws during the invocation above;
+                // the snapshot already taken then stays current and subscribers are not invoked a
+                // second time. Otherwise defaults replace it.
+                if (snapshotTaken) return;
                 _currentData = SystemInfoData.CreateDefaultData();
                 DataUpdated?.Invoke(_currentData.Clone());
             }
@@ -455,10 +458,9 @@ namespace N90.Client.Services
                             data.CPUTemperature = sensor.Value ?? 0;
                         break;
                     case SensorType.Clock:
-                        // Any name containing Core #1 qualifies, and that includes Core #10 to
-                        // Core #19. Each match overwrites, so on a CPU with ten or more cores the
-                        // last matching sensor in order is the value kept.
-                        if (sensor.Name.Contains("CPU Core #1") || sensor.Name.Contains("Core #1"))
+                        // Only the first core's clock qualifies, under either name; the names are
+                        // compared whole, so Core #10 to Core #19 do not match.
+                        if (sensor.Name == "CPU Core #1" || sensor.Name == "Core #1")
                             data.CPUClock = sensor.Value ?? 0;
                         break;
                     case SensorType.Fan:
@@ -993,21 +995,24 @@ namespace N90.Client.Services
         /// </summary>
         public void Dispose()
         {
-            // Stops the timer first, then closes the hardware monitor. Close errors are swallowed
-            // and _computer is cleared either way, so any later update takes the zeroed-values
-            // path.
+            // Stops the timer first, then closes the hardware monitor under _hardwareLock, so a
+            // tick still reading sensors finishes first. Close errors are swallowed and _computer
+            // is cleared either way, so any later update takes the zeroed-values path.
             StopDataUpdates();
             
-            if (_computer != null)
+            lock (_hardwareLock)
             {
-                try
+                if (_computer != null)
                 {
-                    _computer.Close();
+                    try
+                    {
+                        _computer.Close();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                    _computer = null;
                 }
-                catch (Exception)
-                {
-                }
-                _computer = null;
             }
         }
 

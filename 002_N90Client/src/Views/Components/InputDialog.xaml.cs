@@ -190,11 +190,17 @@ namespace N90.Client.Views.Components
 
                 // Closes the window before running the callback, so the callback runs with the
                 // dialog already dismissed; with a null callback, the handler only closes the
-                // window.
+                // window. A window closed any other way, such as by Alt+F4, reports a cancel.
+                var answered = false;
                 dialog.DialogResult += (s, args) =>
                 {
+                    answered = true;
                     dialogWindow.Close();
                     callback?.Invoke(args.IsConfirmed, args.InputText);
+                };
+                dialogWindow.Closed += (s, args) =>
+                {
+                    if (!answered) callback?.Invoke(false, dialog.InputText);
                 };
 
                 // Uses the current thread's dispatcher when no WPF Application exists. Invoke is

@@ -251,11 +251,13 @@ namespace N90.Client.Views.Components
         private void SliderContainer_PreviewMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
         {
             // The pressed-button check stops updates once the left button is no longer held, even
-            // if the release never reached this container.
+            // if the release never reached this container, and the capture check once the capture
+            // is lost, so a later drag that only crosses the bar does not move it.
             if (!_isDraggingBrightnessSlider ||
                 !(sender is FrameworkElement container) ||
                 BrightnessSlider == null ||
-                e.LeftButton != System.Windows.Input.MouseButtonState.Pressed)
+                e.LeftButton != System.Windows.Input.MouseButtonState.Pressed ||
+                !container.IsMouseCaptured)
             {
                 return;
             }

@@ -73,6 +73,7 @@ namespace N90.Client.Views.Pages
         /// in BuildDisplaySelectionDefinitions after normalization.
         /// </summary>
         private byte _displaySelectionValue = SlideshowSelectionValue;
+        private bool _sensorUpdatesStarted;
 
         /// <summary>
         /// One entry of the display selector: the shown label, the value saved and sent to the
@@ -444,11 +445,14 @@ namespace N90.Client.Views.Pages
         
         /// <summary>
         /// Endless loop started from the Loaded handler on the UI thread, so each await resumes
-        /// there. A normal round waits 2 seconds; an exception is logged and the next round waits 5
-        /// seconds, so a failing sensor read cannot spin the loop.
+        /// there; a later Loaded finds it running and starts no second loop. A normal round waits 2
+        /// seconds; an exception is logged and the next round waits 5 seconds, so a failing sensor
+        /// read cannot spin the loop.
         /// </summary>
         private async void StartSensorUpdates()
         {
+            if (_sensorUpdatesStarted) return;
+            _sensorUpdatesStarted = true;
             while (true)
             {
                 try
@@ -527,7 +531,7 @@ namespace N90.Client.Views.Pages
                     _hardwareData.CPUUsage.value = value;
                     OnPropertyChanged(nameof(CPUUsageValue));
                 }
-                else if (sensorName.Contains("usage") && sensorName.Contains("memory"))
+                else if (sensorName.Contains("usage") && sensorName.Contains("memory") && !sensorName.Contains("gpu"))
                 {
                     _hardwareData.RAMUsage.value = value;
                     OnPropertyChanged(nameof(RAMUsageValue));
@@ -721,12 +725,14 @@ namespace N90.Client.Views.Pages
                 
                 return currentValue ?? "";
             }
-            // Only acts when the snapshot has a CustomString object and the text really differs,
-            // so setting the same text again neither writes the registry nor sends to the device.
+            // Only acts when the text really differs, so setting the same text again neither
+            // writes the registry nor sends to the device; a snapshot without a CustomString
+            // object gets one, so the text is kept.
             set
             {
-                if (_hardwareData?.CustomString != null && _hardwareData.CustomString.value != value)
+                if (_hardwareData != null && _hardwareData.CustomString?.value != value)
                 {
+                    _hardwareData.CustomString ??= new CustomString();
                     _hardwareData.CustomString.value = value;
                     // The UI is notified first, then the registry write happens on the UI thread,
                     // and the device update goes to a pool thread where failures only log.
@@ -1024,14 +1030,18 @@ namespace N90.Client.Views.Pages
         }
 
         /// <summary>
-        /// Reads the saved selection, normalizes it and builds the selector; called from the Loaded
-        /// handler after the control panel has been set up.
+        /// Reads the saved selection, normalizes it and builds the selector, saving and sending the
+        /// slideshow when the saved reading is hidden now; called from the Loaded handler after
+        /// the control panel has been set up.
         /// </summary>
         private void InitializeDisplaySelection()
         {
             var settings = AppSettings.Load();
             _displaySelectionValue = NormalizeDisplaySelectionValue(settings.DisplaySelectionValue);
-            RefreshDisplaySelectionOptions();
+            if (RefreshDisplaySelectionOptions())
+            {
+                _ = SaveDisplaySelectionAsync();
+            }
         }
 
         /// <summary>

@@ -927,8 +927,8 @@ namespace N90.Client.Views.Pages
         private void ApplySmartSensorSelection(CustomComboBox comboBox, string configuredSensor, string sensorType)
         {
             // A box with no items is left alone. The role-specific cases below apply only when the
-            // label passed in equals one of the case strings exactly. Any other label, including
-            // the pump fan and every non-fan box, picks the first item.
+            // label passed in is the current language's CPU fan or case fan label. Any other
+            // label, including the pump fan and every non-fan box, picks the first item.
             if (comboBox.InternalItems.Count == 0)
                 return;
 
@@ -944,12 +944,12 @@ namespace N90.Client.Views.Pages
                 switch (sensorType)
                 {
                     // With fans [A, B, C], the CPU fan gets B; with only [A], it gets A.
-                    case "CPU风扇":
+                    case var label when label == LanguageHelper.GetString("CpuFan"):
                         // 尝试选择第二个项目（如果有至少2个），否则选择第一个
                         selectedItem = comboBox.InternalItems.Count > 1 ? comboBox.InternalItems[1] as ComboBoxItem : comboBox.InternalItems[0] as ComboBoxItem;
                         break;
                     // With [A, B], case fan 1 gets the last item, B; with [A, B, C, D], it gets C.
-                    case "机箱风扇1":
+                    case var label when label == LanguageHelper.GetString("CaseFan1"):
                         // 尝试选择第三个项目（如果有至少3个），否则选择最后一个
                         selectedItem = comboBox.InternalItems.Count > 2 ? comboBox.InternalItems[2] as ComboBoxItem :
                                        comboBox.InternalItems[comboBox.InternalItems.Count - 1] as ComboBoxItem;
@@ -957,7 +957,7 @@ namespace N90.Client.Views.Pages
 
                     // With [A, B, C], case fan 2 gets the last item, C; with five fans, it gets
                     // the fourth, D.
-                    case "机箱风扇2":
+                    case var label when label == LanguageHelper.GetString("CaseFan2"):
                         // 尝试选择第四个项目（如果有至少4个），否则选择最后一个
                         selectedItem = comboBox.InternalItems.Count > 3 ? comboBox.InternalItems[3] as ComboBoxItem :
                                        comboBox.InternalItems[comboBox.InternalItems.Count - 1] as ComboBoxItem;
