@@ -72,7 +72,9 @@ namespace N90.Client.Views.Pages
             Loaded += OnLoaded;
             Unloaded += OnUnloaded;
             // Subscribed for the page's whole life, not per Loaded, so status pushed while the
-            // page is unloaded still updates the fields.
+            // page is unloaded still updates the fields. N90Page creates this page once and keeps
+            // it, so this one subscription lasts as long as the app and the finalizer does not run
+            // before then.
             Client.Services.HardwareDataManager.Instance.OpenRgbStatusUpdated += OnOpenRgbStatusUpdated;
         }
 

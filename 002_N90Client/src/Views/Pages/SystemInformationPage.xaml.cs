@@ -48,6 +48,9 @@ namespace N90.Client.Views.Pages
             _systemInfoDataService = SystemInfoDataService.Instance;
 
             // 订阅数据更新事件
+            // MainWindow creates this page once and keeps it, so there is one subscriber and one
+            // update timer for the app's life; the event holds the page, so the finalizer does not
+            // run before then.
             _systemInfoDataService.DataUpdated += OnSystemInfoDataUpdated;
 
             // 开始数据更新（每秒更新一次）
