@@ -595,17 +595,17 @@ public class HardwareReader
         {
             // 如果有具体的上传传感器，直接使用
             if (string.IsNullOrEmpty(_appSettings.SelectedNetworkInterface))
-                data.UploadSpeed.value = (double?)(data.UploadSpeed.value + throughputMbps);
+                data.UploadSpeed.value = data.UploadSpeed.value + throughputMbps;
             else
-                data.UploadSpeed.value = (double?)throughputMbps;
+                data.UploadSpeed.value = throughputMbps;
         }
         else if (sensor.Name.Contains("Download") || sensor.Name.Contains("Received") || sensor.Name.Contains("Rx"))
         {
             // 如果有具体的下载传感器，直接使用
             if (string.IsNullOrEmpty(_appSettings.SelectedNetworkInterface))
-                data.DownloadSpeed.value = (double?)(data.DownloadSpeed.value + throughputMbps);
+                data.DownloadSpeed.value = data.DownloadSpeed.value + throughputMbps;
             else
-                data.DownloadSpeed.value = (double?)throughputMbps;
+                data.DownloadSpeed.value = throughputMbps;
         }
         else
         {
@@ -622,17 +622,17 @@ public class HardwareReader
             {
                 // 第一个吞吐量传感器，根据选择决定是否累加
                 if (string.IsNullOrEmpty(_appSettings.SelectedNetworkInterface))
-                    data.DownloadSpeed.value = (double?)(data.DownloadSpeed.value + throughputMbps);
+                    data.DownloadSpeed.value = data.DownloadSpeed.value + throughputMbps;
                 else
-                    data.DownloadSpeed.value = (double?)throughputMbps;
+                    data.DownloadSpeed.value = throughputMbps;
             }
             else if (sensorIndex == 1)
             {
                 // 第二个吞吐量传感器，根据选择决定是否累加
                 if (string.IsNullOrEmpty(_appSettings.SelectedNetworkInterface))
-                    data.UploadSpeed.value = (double?)(data.UploadSpeed.value + throughputMbps);
+                    data.UploadSpeed.value = data.UploadSpeed.value + throughputMbps;
                 else
-                    data.UploadSpeed.value = (double?)throughputMbps;
+                    data.UploadSpeed.value = throughputMbps;
             }
         }
     }

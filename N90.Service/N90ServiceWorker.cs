@@ -119,7 +119,7 @@ namespace N90.Service
         private void HandleLightModeChanged(string data)
         {
             if (!int.TryParse(data, out int mode)) return;
-            _lightingSettings.LightMode = mode != 0 ? 1 : 0;
+            _lightingSettings.LightMode = mode != 0 ? AsyncMode : SyncMode;
             Logger.LogInfo($"[Lighting] Cached mode updated via IPC: {_lightingSettings.LightMode}");
         }
 

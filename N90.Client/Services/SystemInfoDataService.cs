@@ -1024,7 +1024,6 @@ namespace N90.Client.Services
                 if (sensor.SensorType == SensorType.Data && sensor.Name.Contains("Memory Used"))
                 {
                     // 内存使用量数据
-                    double usedGB = (sensor.Value ?? 0) / 1024.0 / 1024.0 / 1024.0;
                     break;
                 }
             }

@@ -173,11 +173,10 @@ namespace N90.Client.Views.Components
                 if (ValueText != null)
                 {
                     // 使用指定的格式格式化数值
-                    var valueNumber = Value;
                     // An invalid format string throws FormatException here, which the catch below
                     // reports while the old text stays on screen; a null format falls back to
                     // general formatting.
-                    var formattedValue = valueNumber.ToString(ValueFormat);
+                    var formattedValue = Value.ToString(ValueFormat);
                     // Value 75 with "F1" and the sign off gives "75.0"; with the default "F0" and
                     // the sign on it gives "75%". The text is not clamped, so a directly assigned
                     // 150 reads "150%" while all ten segments are lit.

@@ -11,7 +11,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -1121,8 +1120,6 @@ namespace N90.Client.Views.Pages
             // with defaults.
             try
             {
-                var sw = Stopwatch.StartNew();
-
                 // 如果 UI 已经加载过，只应用已保存的设置
                 if (_sensorsUILoaded)
                 {
@@ -1134,8 +1131,6 @@ namespace N90.Client.Views.Pages
                 // DiscoverSensors reports its own errors and does not rethrow, so this flag is set
                 // once it returns, even if it stopped partway.
                 _sensorsUILoaded = true;
-
-                sw.Stop();
             }
             catch (Exception)
             {
@@ -1222,8 +1217,6 @@ namespace N90.Client.Views.Pages
             // to exist.
             try
             {
-                var sw = Stopwatch.StartNew();
-
                 // 从服务获取传感器信息 - 按硬件类别和硬件名分组
                 var sensors = _monitorService.GetAllAvailableSensors();
 
@@ -1348,12 +1341,10 @@ namespace N90.Client.Views.Pages
                             else if (hardwareCategory == "Motherboard" && sensorInfo.Type == "Fan") // 特别处理主板风扇
                             {
                                 // 获取主板风扇信息 - 存储显示名称和键值
-                                var fanDisplayName = hardwareName + " - " + sensorInfo.Name;
-                                var fanKey = sensorInfo.Key;
                                 // The '|' joins name and key for ExtractFanInfo, which splits on
                                 // it again; a sensor name that itself contains '|' would be cut at
                                 // that point.
-                                motherboardFans.Add(fanDisplayName + "|" + fanKey); // 使用|分隔符分开显示名称和键值
+                                motherboardFans.Add(displayName + "|" + sensorKey); // 使用|分隔符分开显示名称和键值
                             }
                         }
                     }
@@ -1398,8 +1389,6 @@ namespace N90.Client.Views.Pages
 
                 // 应用保存的设置 - 在UI填充后才恢复已保存的传感器选择
                 LoadSavedSensorSettingsWithFallback();
-
-                sw.Stop();
             }
             catch (Exception ex)
             {
