@@ -588,24 +588,24 @@ public class HardwareReader
     /// </summary>
     private void ProcessNetworkThroughputSensor(ISensor sensor, HardwareData data)
     {
-        var throughputMbps = sensor.Value.GetValueOrDefault() / 1024.0;
+        var throughputKBps = sensor.Value.GetValueOrDefault() / 1024.0;
 
         // 检查是否有具体的上传/下载传感器
         if (sensor.Name.Contains("Upload") || sensor.Name.Contains("Sent") || sensor.Name.Contains("Tx"))
         {
             // 如果有具体的上传传感器，直接使用
             if (string.IsNullOrEmpty(_appSettings.SelectedNetworkInterface))
-                data.UploadSpeed.value = data.UploadSpeed.value + throughputMbps;
+                data.UploadSpeed.value = data.UploadSpeed.value + throughputKBps;
             else
-                data.UploadSpeed.value = throughputMbps;
+                data.UploadSpeed.value = throughputKBps;
         }
         else if (sensor.Name.Contains("Download") || sensor.Name.Contains("Received") || sensor.Name.Contains("Rx"))
         {
             // 如果有具体的下载传感器，直接使用
             if (string.IsNullOrEmpty(_appSettings.SelectedNetworkInterface))
-                data.DownloadSpeed.value = data.DownloadSpeed.value + throughputMbps;
+                data.DownloadSpeed.value = data.DownloadSpeed.value + throughputKBps;
             else
-                data.DownloadSpeed.value = throughputMbps;
+                data.DownloadSpeed.value = throughputKBps;
         }
         else
         {
@@ -622,17 +622,17 @@ public class HardwareReader
             {
                 // 第一个吞吐量传感器，根据选择决定是否累加
                 if (string.IsNullOrEmpty(_appSettings.SelectedNetworkInterface))
-                    data.DownloadSpeed.value = data.DownloadSpeed.value + throughputMbps;
+                    data.DownloadSpeed.value = data.DownloadSpeed.value + throughputKBps;
                 else
-                    data.DownloadSpeed.value = throughputMbps;
+                    data.DownloadSpeed.value = throughputKBps;
             }
             else if (sensorIndex == 1)
             {
                 // 第二个吞吐量传感器，根据选择决定是否累加
                 if (string.IsNullOrEmpty(_appSettings.SelectedNetworkInterface))
-                    data.UploadSpeed.value = data.UploadSpeed.value + throughputMbps;
+                    data.UploadSpeed.value = data.UploadSpeed.value + throughputKBps;
                 else
-                    data.UploadSpeed.value = throughputMbps;
+                    data.UploadSpeed.value = throughputKBps;
             }
         }
     }

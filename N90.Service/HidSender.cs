@@ -485,7 +485,7 @@ namespace N90.Service
             var customStrBytes = System.Text.Encoding.UTF8.GetBytes(customStr);
             int segmentLength = 60;
 
-            // 検査長度是否需要分段发送
+            // 检查长度是否需要分段发送
             if (customStrBytes.Length > segmentLength)
             {
                 int segments = (int)Math.Ceiling(customStrBytes.Length / (double)segmentLength);

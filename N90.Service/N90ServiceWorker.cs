@@ -1089,9 +1089,9 @@ namespace N90.Service
                               (settings.Fahrenheit ? "Fahrenheit" : "Celsius"));
 
                 // Apply sensor settings directly
-                var sortedSensors = settings.GetSensorSettings();
-                _selectedSensors = sortedSensors;
-                Logger.LogInfo($"Applied sensor settings from config: {sortedSensors.Count} sensors");
+                var sensorSettings = settings.GetSensorSettings();
+                _selectedSensors = sensorSettings;
+                Logger.LogInfo($"Applied sensor settings from config: {sensorSettings.Count} sensors");
 
                 // Apply display selection
                 ApplyDisplaySelection(settings.DisplaySelectionValue);

@@ -89,7 +89,7 @@ public class AppSettings // 类定义：N70客户端设置配置类
     
     // 显示设置
     /// <summary>
-    /// 是否使用華氏温度显示
+    /// 是否使用华氏温度显示
     /// 控制温度显示单位，默认为摄氏度
     /// </summary>
     public bool Fahrenheit { get; set; } // 属性：温度单位选择

@@ -114,7 +114,7 @@ namespace N90.Client.Views.Pages
                 // 更新RAM相关数据
                 RamRingProgress.SetValue(data.RAMUsage);
                 // The "F2" format rounds to two decimals, so 7.456 is shown as "7.46G".
-                RamValidValue.Text = $"{data.RAMAvailable:F2}G";
+                RamAvailableValue.Text = $"{data.RAMAvailable:F2}G";
                 RamUsedValue.Text = $"{data.RAMUsed:F2}G";
 
                 // 可用/已用进度条的宽度（按固定宽度计算）
@@ -130,7 +130,7 @@ namespace N90.Client.Views.Pages
                     // For example, 8 GB available and 24 GB used gives ratios of 0.25 and 0.75,
                     // which become 95px and 285px. The 1px minimum keeps a sliver visible when one
                     // side is 0.
-                    RamValidProgressBar.Width = Math.Max(1.0, maxWidth * availableRatio);
+                    RamAvailableProgressBar.Width = Math.Max(1.0, maxWidth * availableRatio);
                     RamUsedProgressBar.Width = Math.Max(1.0, maxWidth * usedRatio);
                 }
                 
