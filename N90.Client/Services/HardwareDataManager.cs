@@ -674,9 +674,9 @@ namespace N90.Client.Services
                 using var hardwareDisplayKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\SystemMonitor\HardwareDisplay");
                 
                 // Read from layout: HardwareDisplay\<DataType>
-                var newValue = hardwareDisplayKey.GetValue(dataType, 1);
+                var value = hardwareDisplayKey.GetValue(dataType, 1);
                 
-                return Convert.ToBoolean(newValue);
+                return Convert.ToBoolean(value);
             }
             catch (Exception ex)
             {
@@ -727,8 +727,7 @@ namespace N90.Client.Services
                 {
                     // Load from new layout only: HardwareDisplay\<DataType>
                     var value = hardwareDisplayKey.GetValue(dataType, 1);
-                    var convertedValue = Convert.ToBoolean(value);
-                    _userShowPreferences[dataType] = convertedValue;
+                    _userShowPreferences[dataType] = Convert.ToBoolean(value);
                 }
                 Console.WriteLine($"Loaded {_userShowPreferences.Count} user preferences from registry");
             }
